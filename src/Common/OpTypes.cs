@@ -3,6 +3,11 @@ using System.Linq;
 using System.Windows.Forms;
 
 namespace ZENTATOR.Common {
+	public enum Analyte { CBD, CBDA, CBN, D9THC, CBC, THCA }
+
+	// The gain character the box sends
+	public enum AdcGain { }
+
 	public static class Analytes {
 		public static Analyte[] All {
 			get { return (Analyte[])Enum.GetValues(typeof(Analyte)); }

@@ -92,7 +92,7 @@ namespace ZENTATOR {
 			prog.Start((int) Teensy.FlashImage.NumBlocks);
 
 			int addr = 0;
-			foreach (var block in img.Data.Batch((int) Teensy.FlashImage.BlockSize)) {
+			foreach (var block in MoreEnumerable.Batch(img.Data, (int) Teensy.FlashImage.BlockSize)) {
 				// Only write blocks non-empty blocks, except the first, since the state is unknown
 				if (block.Any(d => d != 0xFF) || 0 == addr) {
 					var rep = _preparePgmReport(addr, block.ToArray());
