@@ -1187,7 +1187,7 @@ namespace ZENTATOR
                 _requireFeature(Feature.ValvePosition);
 
                 char posChar = _ask(_combine(CMD_VALVEPOS, SUBCMD_VALVEPOS_POS)).FirstChar();
-                foreach (ValvePos v in Enum.GetValues(typeof(ValvePos))) { if (v.ToString().ToLower()[0] == posChar) { return v; } } 
+                foreach (ValvePos v in Enum.GetValues(typeof(ValvePos))) { if ((char)v == posChar) { return v; } } 
                 return ValvePos.Unknown;
             }
         } // special ASCII mapping needed
