@@ -49,6 +49,21 @@ namespace ZENTATOR.Tests
 			return box;
 		}
 
+		// Runs act while the stand-in stores value under key, then puts the old value back
+		private void _withStored(string key, string value, Action act)
+		{
+			string old = _fx.StandIn.Store[key];
+			_fx.StandIn.Store[key] = value;
+			try
+			{
+				act();
+			}
+			finally
+			{
+				_fx.StandIn.Store[key] = old;
+			}
+		}
+
 		private static Box.XferProgress _progress(Box.XferProgress.DoneDelegate done)
 		{
 			return new Box.XferProgress(max => { }, prog => true, inc => true, done);
@@ -87,19 +102,13 @@ namespace ZENTATOR.Tests
 		[Fact]
 		public void AuthenticateFailsOnForeignId()
 		{
-			string id = _fx.StandIn.Store["#"];
-			_fx.StandIn.Store["#"] = "SomeOtherBox";
-			try
+			_withStored("#", "SomeOtherBox", () =>
 			{
 				var box = new Box();
 				Assert.True(box.Open("localhost"));
 				Assert.Equal(Box.AUTHSTATES.FAIL, box.Authenticate());
 				box.Disconnect();
-			}
-			finally
-			{
-				_fx.StandIn.Store["#"] = id;
-			}
+			});
 		}
 
 		[Fact]
@@ -134,18 +143,8 @@ namespace ZENTATOR.Tests
 		{
 			Box box = _open();
 			box.ValidateAnalyteIndexes();
-			string order = _fx.StandIn.Store["x"];
-			try
-			{
-				_fx.StandIn.Store["x"] = "CBDA=0,CBD=1,CBN=2,D9=3,CBC=4,THCA=5";
-				Assert.Throws<Exception>(() => box.ValidateAnalyteIndexes());
-				_fx.StandIn.Store["x"] = "CBD=0,CBDA=1";
-				Assert.Throws<Exception>(() => box.ValidateAnalyteIndexes());
-			}
-			finally
-			{
-				_fx.StandIn.Store["x"] = order;
-			}
+			_withStored("x", "CBDA=0,CBD=1,CBN=2,D9=3,CBC=4,THCA=5", () => Assert.Throws<Exception>(() => box.ValidateAnalyteIndexes()));
+			_withStored("x", "CBD=0,CBDA=1", () => Assert.Throws<Exception>(() => box.ValidateAnalyteIndexes()));
 			box.Disconnect();
 		}
 
@@ -228,20 +227,14 @@ namespace ZENTATOR.Tests
 		[Fact]
 		public void SingleLedBoxRefuses310Led()
 		{
-			string leds = _fx.StandIn.Store["+u"];
-			_fx.StandIn.Store["+u"] = "1";
-			try
+			_withStored("+u", "1", () =>
 			{
 				Box box = _open();
 				Assert.False(box.DualLed);
 				Assert.True(box.specEngUvled230On);
 				Assert.Throws<Exception>(() => box.specEngUvled310On = true);
 				box.Disconnect();
-			}
-			finally
-			{
-				_fx.StandIn.Store["+u"] = leds;
-			}
+			});
 		}
 
 		[Fact]
