@@ -20,6 +20,8 @@ namespace ZENTATOR.Tests
 			Directory.CreateDirectory(Path.Combine(SdFolder, "DIAG"));
 			File.WriteAllText(Path.Combine(SdFolder, "CAL", "cal.txt"), "cal");
 			File.WriteAllText(Path.Combine(SdFolder, "DIAG", "run1.txt"), "flow ok\n");
+			Directory.CreateDirectory(Path.Combine(SdFolder, "DIAG2"));
+			File.WriteAllText(Path.Combine(SdFolder, "DIAG2", "run2.txt"), "pump ok\n");
 			StandIn = new StandIn(SdFolder);
 			StandIn.Start();
 		}
@@ -317,6 +319,26 @@ namespace ZENTATOR.Tests
 		}
 
 		[Fact]
+		public void CalibrationWriteFailsAndStaysInvalidWhenTheBoxRefusesACommand()
+		{
+			Box box = _open();
+			bool? written = null;
+			_fx.StandIn.RefusedKey = "Cm";
+			try
+			{
+				box.WriteCalibration(new Calibration(), _progress(ok => written = ok));
+			}
+			finally
+			{
+				_fx.StandIn.RefusedKey = null;
+			}
+			Assert.False(written);
+			Assert.False(box.calValid);
+			Assert.Contains("NAK", _messages);
+			box.Disconnect();
+		}
+
+		[Fact]
 		public void CalWriteCommandsLeaveOutWhatOlderFirmwareLacks()
 		{
 			var cal = new Calibration { CalSerial = "LL0042-20200102a" };
@@ -367,7 +389,7 @@ namespace ZENTATOR.Tests
 		public void ListsAndDownloadsSdFiles()
 		{
 			Box box = _open();
-			Assert.Equal(new[] { "/DIAG/run1.txt" }, box.catDiagFiles());
+			Assert.Equal(new[] { "/DIAG/run1.txt", "/DIAG2/run2.txt" }, box.catDiagFiles());
 			Assert.Contains("CAL/\n\tcal.txt\t3\n", box.catSystemSd());
 			Assert.Equal("flow ok\n", box.downloadSdFile(true, "/DIAG/run1.txt"));
 			box.Disconnect();

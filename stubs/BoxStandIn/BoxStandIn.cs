@@ -26,6 +26,8 @@ namespace BoxStandIn
 		private static readonly Regex _ansetKey = new Regex(@"^C([pc]\d+|[fn])$");
 
 		public readonly ConcurrentDictionary<string, string> Store = new ConcurrentDictionary<string, string>();
+		// A key whose sets are answered with NAK, as a box refuses a value it can't take; only a test sets it
+		public string RefusedKey;
 		private readonly string _sdFolder;
 		private TcpListener _listener;
 
@@ -95,6 +97,7 @@ namespace BoxStandIn
 			{
 				string key = line.Substring(1, eq - 1);
 				string val = line.Substring(eq + 1);
+				if (key == RefusedKey) return NAK + "\r\n";
 				Store[key] = (val == "z" && _ansetKey.IsMatch(key)) ? ZEROES : val;
 				return ACK + "\r\n";
 			}

@@ -907,7 +907,7 @@ namespace ZENTATOR
 				{
 					string rx = _txRx(cmd);
 					_verifyAck(rx);
-					if (!_incProgress(prog)) { aborted = true; break; }
+					if (rx.IsNullOrEmpty() || ACK != rx[0] || !_incProgress(prog)) { aborted = true; break; }
 				}
 				
 				if (!aborted)
@@ -1303,6 +1303,7 @@ namespace ZENTATOR
 						flist.Add(pfx + ln);
                         ++i;
 					}
+					--i;	// look at the line that ended the files again
 				}
 			}
 
