@@ -31,9 +31,8 @@ namespace ZENTATOR.Tests {
 		}
 
 		[Fact]
-		public void MalformedLineLeavesImageBlank() {
-			var img = _load(":0400100001020304E2", ":04001000010203");
-			Assert.True(img.All(b => b == 0xFF));
+		public void MalformedLineFailsTheLoad() {
+			Assert.Throws<Exception>(() => _load(":0400100001020304E2", ":04001000010203"));
 			Assert.Throws<Exception>(() => new Teensy.FlashImage(new byte[10]));
 		}
 

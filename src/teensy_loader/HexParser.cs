@@ -32,6 +32,8 @@ namespace ZENTATOR {
 					var image = img.Data.ToArray();
 					if (HexParser.ParseStream(fs, image)) {
 						img = new FlashImage(image);
+					} else {
+						throw new System.Exception("Invalid hex file " + hexpath);
 					}
 					fs.Close();
 				}
