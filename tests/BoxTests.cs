@@ -249,6 +249,7 @@ namespace ZENTATOR.Tests
 			Assert.Equal(Box.ValvePos.Run, box.ValvePosition);
 			_fx.StandIn.Store["Vv"] = "2.5";
 			Assert.Equal(2.5f, box.ValvePositionVoltage);
+			CommonTests.InCommaDecimalCulture(() => Assert.Equal(2.5f, box.ValvePositionVoltage));
 			box.ValvePositionCal = ValvePosCal.Parse("0.5,1,2,3");
 			Assert.Equal("0.50,1.00,2.00,3.00", box.ValvePositionCal.ToCsv());
 			box.Disconnect();
@@ -283,7 +284,7 @@ namespace ZENTATOR.Tests
 			Box box = _open();
 			box.TestCalibrationCompatability(cal);
 			bool written = false;
-			box.WriteCalibration(cal, _progress(ok => written = ok));
+			CommonTests.InCommaDecimalCulture(() => box.WriteCalibration(cal, _progress(ok => written = ok)));
 			Assert.True(written);
 			Assert.True(box.calValid);
 			Calibration back = box.ReadCalibration(new Calibration(), _progress(ok => { }));
@@ -361,7 +362,7 @@ namespace ZENTATOR.Tests
 			box.CalBaselineSampleEnd = 14;
 			box.CalFlowTarget = 500;
 			box.CalFlowRange = 30;
-			box.CalFlowSlope = 1.5;
+			CommonTests.InCommaDecimalCulture(() => box.CalFlowSlope = 1.5);
 			box.CalOverRangeValue = 99;
 			box.CalAdcGain = (AdcGain)'4';
 			box.CalDarkBaseline230 = -7;

@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using ZENTATOR.Common;
@@ -7,6 +9,21 @@ namespace ZENTATOR.Tests
 {
 	public class CommonTests
 		{
+		// Runs act where the decimal separator is a comma, then puts the culture back
+		public static void InCommaDecimalCulture(Action act)
+			{
+			CultureInfo old = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+				{
+				act();
+				}
+			finally
+				{
+				Thread.CurrentThread.CurrentCulture = old;
+				}
+			}
+
 		[Fact]
 		public void AnalyteSetParsesPrintsReordersAndCompares()
 			{
@@ -18,6 +35,11 @@ namespace ZENTATOR.Tests
 			Assert.False(set.IsSimilarTo(AnalyteSet.Parse("1.5,0,2,3,4,5.1")));
 			Assert.False(set.IsAllZeroes);
 			Assert.True(new AnalyteSet().IsAllZeroes);
+			InCommaDecimalCulture(() =>
+				{
+				Assert.Equal("1.50,0,2.00,3.00,4.00,5.00", set.ToCsv(2));
+				Assert.True(set.IsSimilarTo(AnalyteSet.Parse(set.ToCsv())));
+				});
 			}
 
 		[Fact]
@@ -79,6 +101,7 @@ namespace ZENTATOR.Tests
 			var cal = ValvePosCal.Parse("1,2,3,4");
 			Assert.True(cal.IsValid);
 			Assert.Equal("1.00,2.00,3.00,4.00", cal.ToCsv());
+			InCommaDecimalCulture(() => Assert.Equal("0.50,1.00,2.00,3.00", ValvePosCal.Parse(ValvePosCal.Parse("0.5,1,2,3").ToCsv()).ToCsv()));
 			Assert.False(ValvePosCal.Parse("1,3,2,4").IsValid);
 			Assert.False(ValvePosCal.Parse("0,2,3,4").IsValid);
 			Assert.Throws<Exception>(() => ValvePosCal.Parse("1,2,3"));

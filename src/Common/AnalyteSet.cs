@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -100,7 +101,7 @@ namespace ZENTATOR.Common
 			foreach (var an in Enumerator)
 				{
 				var val = this[an];
-				list.Add(val == 0.0 ? "0" : val.ToString(r));
+				list.Add(val == 0.0 ? "0" : val.ToString(r, CultureInfo.InvariantCulture));
 				}
 			return string.Join(",", list.ToArray());
 			}

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace ZENTATOR.Common
@@ -29,10 +30,10 @@ namespace ZENTATOR.Common
 		}
 
 		public string ToCsv() {
-			return  Load.Min.ToString("F2") + "," + 
-					Load.Max.ToString("F2") + "," + 
-					Run.Min.ToString("F2") + "," +
-					Run.Max.ToString("F2");
+			return  Load.Min.ToString("F2", CultureInfo.InvariantCulture) + "," + 
+					Load.Max.ToString("F2", CultureInfo.InvariantCulture) + "," + 
+					Run.Min.ToString("F2", CultureInfo.InvariantCulture) + "," +
+					Run.Max.ToString("F2", CultureInfo.InvariantCulture);
 		}
 	}
 
@@ -77,7 +78,7 @@ namespace ZENTATOR.Common
 		public static float toFloat(this string s)
 			{
 			double dubul = 0.0;
-			if (!double.TryParse(s, out dubul)) dubul = 0.0;
+			if (!double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dubul)) dubul = 0.0;
 			return (float)dubul;
 			}
 
@@ -87,7 +88,7 @@ namespace ZENTATOR.Common
 		public static double toDouble(this string s)
 			{
 			double dubul = 0.0;
-			if (!double.TryParse(s, out dubul)) dubul = 0.0;
+			if (!double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dubul)) dubul = 0.0;
 			return dubul;
 			}
 

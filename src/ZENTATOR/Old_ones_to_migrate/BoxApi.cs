@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Timers;
 using System.Linq;
 using System.Diagnostics;
@@ -952,7 +953,7 @@ namespace ZENTATOR
 
 		private static string _makeDblCmd(char subcmd, double val)
 		{
-			return _makeStringCmd(subcmd, val.ToString());
+			return _makeStringCmd(subcmd, val.ToString(CultureInfo.InvariantCulture));
 		}
 		private static string _makeI32Cmd(char subcmd, Int32 val)
 		{
@@ -1003,7 +1004,7 @@ namespace ZENTATOR
 		}
 		private void _writeCalDouble(char subcmd, double val, XferProgress prog)
 		{
-			_writeCalString(subcmd, val.ToString(), prog, false);
+			_writeCalString(subcmd, val.ToString(CultureInfo.InvariantCulture), prog, false);
 			double rxval = _readCalDouble(subcmd, null);
 			if (!val.IsSimilarTo(rxval))
 			{
