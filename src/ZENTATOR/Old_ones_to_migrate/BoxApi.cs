@@ -536,7 +536,7 @@ namespace ZENTATOR
             _set(cmd, val.ToString());
         }
 
-        private void _verifyAck(string s)
+        private bool _verifyAck(string s)
         {
             if (s.IsNullOrEmpty())
             {
@@ -548,10 +548,11 @@ namespace ZENTATOR
                 switch (s[0])
                 {
                     case NAK: _showMsg("NAK"); break;
-                    case ACK: break;
+                    case ACK: return true;
                     default: _showMsg("Unexpected Response: " + s); break;
                 }
             }
+            return false;
         }
 
         public string Serialnum
@@ -907,8 +908,7 @@ namespace ZENTATOR
 				foreach (string cmd in cmds)
 				{
 					string rx = _txRx(cmd);
-					_verifyAck(rx);
-					if (rx.IsNullOrEmpty() || ACK != rx[0] || !_incProgress(prog)) { aborted = true; break; }
+					if (!_verifyAck(rx) || !_incProgress(prog)) { aborted = true; break; }
 				}
 				
 				if (!aborted)
