@@ -10,7 +10,7 @@ namespace ZENTATOR.Tests
 	public class CommonTests
 		{
 		// Runs act where the decimal separator is a comma, then puts the culture back
-		public static void InCommaDecimalCulture(Action act)
+		internal static void InCommaDecimalCulture(Action act)
 			{
 			CultureInfo old = Thread.CurrentThread.CurrentCulture;
 			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
