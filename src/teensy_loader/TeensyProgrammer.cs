@@ -8,7 +8,7 @@ using System.Threading;
 using ZENTATOR;
 
 namespace ZENTATOR {
-	internal static class g {
+	internal static class BatchExtensions {
 		public static IEnumerable<IEnumerable<TSource>> Batch<TSource>(this IEnumerable<TSource> source, int size) {
 			return Batch(source, size, x => x);
 		}
