@@ -14,7 +14,7 @@ namespace ZENTATOR {
 			public IEnumerable<byte> Data { get; private set; }
 
 			public FlashImage() {
-				Data = Enumerable.Repeat((byte) 0xFF, (int) FlashSize).ToArray();
+				Data = Enumerable.Repeat((byte) 0xFF, FlashSize).ToArray();
 			}
 
 			public FlashImage(IEnumerable<byte> data) : this() {

@@ -89,10 +89,10 @@ namespace ZENTATOR {
 				return Result.NoDevice;
 			}
 
-			prog.Start((int) Teensy.FlashImage.NumBlocks);
+			prog.Start(Teensy.FlashImage.NumBlocks);
 
 			int addr = 0;
-			foreach (var block in MoreEnumerable.Batch(img.Data, (int) Teensy.FlashImage.BlockSize)) {
+			foreach (var block in MoreEnumerable.Batch(img.Data, Teensy.FlashImage.BlockSize)) {
 				// Only write blocks non-empty blocks, except the first, since the state is unknown
 				if (block.Any(d => d != 0xFF) || 0 == addr) {
 					var rep = _preparePgmReport(addr, block.ToArray());
@@ -106,7 +106,7 @@ namespace ZENTATOR {
 					Thread.Sleep(0 == addr ? 100 : 1);
 				}
 
-				addr += (int) Teensy.FlashImage.BlockSize;
+				addr += Teensy.FlashImage.BlockSize;
 				prog.Inc();
 			}
 
@@ -141,10 +141,10 @@ namespace ZENTATOR {
 		}
 
 		private static HidLibrary.HidReport _preparePgmReport(int addr, byte[] data) {
-			var report = new HidLibrary.HidReport(65 + 1024);
+			var report = new HidLibrary.HidReport(65 + Teensy.FlashImage.BlockSize);
 			report.ReportId = 0;
 			Teensy.FlashImage.AddrCopy(report.Data, BitConverter.GetBytes(addr));
-			data.CopyTo(report.Data, 64);
+			data.CopyTo(report.Data, Teensy.FlashImage.DataOffset);
 
 			return report;
 		}
