@@ -342,8 +342,8 @@ namespace ZENTATOR
 
         public OptionFlags Options
         {
-            get { _requireFeature(Feature.Options); return (OptionFlags)(int)_getU32(CMD_OPTIONFLAGS); }
-            set { _requireFeature(Feature.Options); _setU32(CMD_OPTIONFLAGS, (U32)(int)value); }
+            get { _requireFeature(Feature.Options); return (OptionFlags)_getU32(CMD_OPTIONFLAGS); }
+            set { _requireFeature(Feature.Options); _setU32(CMD_OPTIONFLAGS, (U32)value); }
         }
 
         public bool debugMode { get { return _getBool(CMD_DEBUGMODE); } set { _setBool(CMD_DEBUGMODE, value); } }
@@ -1415,8 +1415,8 @@ namespace ZENTATOR
                     break;
                 case StashedValue.TargetAndRange:
                     StashedFlowTargetAndRange sftar = (StashedFlowTargetAndRange)o;
-                    aset[Analyte.D9THC] = (double)sftar.Target;
-                    aset[Analyte.THCA] = (double)sftar.Range;
+                    aset[Analyte.D9THC] = sftar.Target;
+                    aset[Analyte.THCA] = sftar.Range;
                     break;
                 default: break;
             }

@@ -368,9 +368,7 @@ namespace ZENTATOR
 
 		public Common.AnalyteSet GetChromatogramSet(int row, IEnumerable<Common.Analyte> anu)
 			{
-			var row3 = Chrom.Rows[row];
-			var row4 = row3.OrderBy(anu);
-			return row4;
+			return Chrom.Rows[row].OrderBy(anu);
 			}
 
 		public void SetPseudoinverseRange(uint first, uint last)

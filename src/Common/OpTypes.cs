@@ -14,7 +14,7 @@ namespace ZENTATOR.Common {
 		}
 
 		public static int Count {
-			get { return (int)All.Cast<Analyte>().Max() + 1; }
+			get { return (int)All.Max() + 1; }
 		}
 	}
 	
