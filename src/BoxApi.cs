@@ -1291,16 +1291,16 @@ namespace ZENTATOR
 			string ln;
 			string pfx;
 			string catback = catSystemSd();
-			string[] db = catback.Split(new char[] { '\n' });
-			for (int i = 0; i < db.Length; ++i)
+			string[] lines = catback.Split(new char[] { '\n' });
+			for (int i = 0; i < lines.Length; ++i)
 			{
-				if (db[i].StartsWith("DIAG"))
+				if (lines[i].StartsWith("DIAG"))
 				{
-					pfx = "/" + db[i];
+					pfx = "/" + lines[i];
 					++i;
-					while ((i<db.Length)&&(db[i].Length > 0)&&('\t'==(db[i][0])))
+					while ((i<lines.Length)&&(lines[i].Length > 0)&&('\t'==(lines[i][0])))
 					{
-						ln = db[i].Split(new char[] { '\t' })[1];
+						ln = lines[i].Split(new char[] { '\t' })[1];
 						flist.Add(pfx + ln);
                         ++i;
 					}

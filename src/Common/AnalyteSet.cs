@@ -82,12 +82,12 @@ namespace ZENTATOR.Common
 		/// <returns></returns>
 		public AnalyteSet OrderBy(IEnumerable<Analyte> anu)
 			{
-			var hack = new AnalyteSet(anu);
+			var ordered = new AnalyteSet(anu);
 			foreach (Analyte an in anu)
 				{
-				hack[an] = this[an];
+				ordered[an] = this[an];
 				}
-			return hack;
+			return ordered;
 			}
 
 		/// <summary>

@@ -270,10 +270,10 @@ namespace ZENTATOR
 			public int CompareTo(object that)
 				{
 				int rc = 0;
-				Serialnumber that_as_cfg = that as Serialnumber;
-				if (that_as_cfg != null)
+				Serialnumber that_as_serial = that as Serialnumber;
+				if (that_as_serial != null)
 					{
-					rc = Rev.CompareTo(that_as_cfg.Rev);
+					rc = Rev.CompareTo(that_as_serial.Rev);
 					}
 				return rc;
 				}
@@ -319,7 +319,7 @@ namespace ZENTATOR
 		public PseudoInverse GetPseudoInverse(Common.Analyte an)
 			{
 			return _pis
-				.Where((zz)=> zz.An == an)
+				.Where((pi)=> pi.An == an)
 				.FirstOrDefault();
 			}
 
@@ -328,8 +328,8 @@ namespace ZENTATOR
 			Common.AnalyteSet pis = new Common.AnalyteSet(anu);
 			foreach (Common.Analyte an in anu )
 				{
-				PseudoInverse foo = GetPseudoInverse(an);
-				pis[an] = foo.Points[row];
+				PseudoInverse pi = GetPseudoInverse(an);
+				pis[an] = pi.Points[row];
 				}
 			return pis;
 			}
@@ -338,8 +338,8 @@ namespace ZENTATOR
 			{
 			foreach (var an in aset.Enumerator)
 				{
-				PseudoInverse foo = GetPseudoInverse(an);
-				foo.Points[r] = aset[an];
+				PseudoInverse pi = GetPseudoInverse(an);
+				pi.Points[r] = aset[an];
 				}
 			}
 
@@ -355,9 +355,9 @@ namespace ZENTATOR
 			OverRangeValue = orv;
 			}
 
-		public void SetAdcGain(Common.AdcGain db)
+		public void SetAdcGain(Common.AdcGain gain)
 			{
-			AdcGain = db;
+			AdcGain = gain;
 			}
 
 		public void SetDarkBaseline(int db230, int db275)
