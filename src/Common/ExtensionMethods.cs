@@ -77,9 +77,7 @@ namespace ZENTATOR.Common
 		/// </summary>
 		public static float toFloat(this string s)
 			{
-			double dubul = 0.0;
-			if (!double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dubul)) dubul = 0.0;
-			return (float)dubul;
+			return (float)s.toDouble();
 			}
 
 		/// <summary>
